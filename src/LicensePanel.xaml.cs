@@ -117,7 +117,7 @@ namespace torviria
 
             try
             {
-                await LicenseState.RefreshLicenseAsync(manual: true);
+                await LicenseState.RefreshLicenseAsync(force: true);
             }
             finally
             {
